@@ -234,13 +234,13 @@ namespace AppErrorReport
             // Suffix range is 0 to 499999. The loop only retries while the name is taken, so it
             // runs forever when the range is full.
             int FileNameSuffix = rand.Next(0, 500000);
-            string FilePath = DirPath + "\\ErrorReport_" + FileNameSuffix + ".Erf2";
+            string FilePath = DirPath + "\\ErrorReport_" + FileNameSuffix + ".erf2";
             // Check then write is not atomic; another writer can create the same name before it is
             // used.
             while (File.Exists(FilePath))
             {
                 FileNameSuffix = rand.Next(0, 500000);
-                FilePath = DirPath + "\\ErrorReport_" + FileNameSuffix + ".Erf2";
+                FilePath = DirPath + "\\ErrorReport_" + FileNameSuffix + ".erf2";
             }
 
             return FilePath;

@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.IO;
 using System.Reflection;
+using SolreRen.UtilityClasses;
 
 //A extra type of data connection is used Active mode PORT data connection and Passive mode PASV data connection 
 //They need to be ran in a separate thread and depend on the sockets to be blocking and wait until the other
@@ -1946,6 +1947,10 @@ namespace FTP_Library
             // early and start a second command.
             if (FTPCommand != null)
                 FTPCommand = FTPCommand.Replace("\r", "").Replace("\n", "");
+            // Remote paths are kept with backslashes; they reach the server with '/', which
+            // UNIX and Windows servers both take. User names and passwords are sent as given.
+            if (FTPCommand != null && !FTPCommand.StartsWith("USER ") && !FTPCommand.StartsWith("PASS "))
+                FTPCommand = FTPCommand.Replace('\\', '/');
             Byte[] CmdBytes = System.Text.Encoding.ASCII.GetBytes((FTPCommand + "\r\n").ToCharArray());
             // The password is masked in any logged form of the command.
             string LogCommand = (FTPCommand != null && FTPCommand.StartsWith("PASS ")) ? "PASS XXXXXXXX" : FTPCommand;
@@ -2054,7 +2059,7 @@ namespace FTP_Library
 
             // After a size change is requested, the next 5 reports skip the check, so the buffer
             // size cannot change on every tick.
-            if (gReciveTimesSinceLastBufferSizeTime == 0)
+            if (gAutomaticBufferSizeAdjustment && gReciveTimesSinceLastBufferSizeTime == 0)
             {
                 int NewBufferSize=GetBufferSize();
                 if (NewBufferSize != gByteBuffer.Length)
@@ -2067,7 +2072,7 @@ namespace FTP_Library
                     gGetNewBufferSize = true;
                 }
             }
-            else
+            else if (gAutomaticBufferSizeAdjustment)
                 gReciveTimesSinceLastBufferSizeTime--;
 
             // Progress reports also refresh the watchdog time, so a transfer that is still running

@@ -69,13 +69,14 @@ namespace SolreRen.Controls
         }
 
         /// <summary>
-        /// OnResize measures with this property, so the measured height comes from the inner
-        /// TextBox font.
+        /// OnResize measures with this property. The inner TextBox takes it as its ambient font, so
+        /// the measured height is that of its text; reading the TextBox's own font here would ask
+        /// this control back, without end.
         /// </summary>
         public override System.Drawing.Font Font
         {
-            get { return gTextBox.Font; }
-            set { gTextBox.Font = value; }
+            get { return base.Font; }
+            set { base.Font = value; }
         }
 
         /// <summary>

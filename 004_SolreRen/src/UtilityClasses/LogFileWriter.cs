@@ -110,7 +110,7 @@ namespace SolreRen.UtilityClasses
                 this.WriteLine(this.gLogBuffer[i]);
             }
 
-            this.gLogBuffer = null;
+            this.gLogBuffer.Clear();
         }
 
         private void UpdateFileName()
@@ -137,6 +137,7 @@ namespace SolreRen.UtilityClasses
                 this.gFileStream = new StreamWriter(FileName, true);
                 this.gFileStream.AutoFlush = true;
                 this.gLastDayOfFileLog = DateTime.Now.Day;
+                this.gFatalError = false;
 
                 WriteOutLogBuffer();
             }
@@ -155,7 +156,7 @@ namespace SolreRen.UtilityClasses
         private bool gAddTimeStamp;
         private StreamWriter gFileStream;
         private bool gFatalError;
-        private List<string> gLogBuffer;
+        private List<string> gLogBuffer = new List<string>();
         private DateTime gFatalErrorTime;
     }
 }

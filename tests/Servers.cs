@@ -1,0 +1,97 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>
+/// Starts the servers from Debian's packages (and the error-report stand-in) on 127.0.0.1, and
+/// reaches the private members of the forms under test.
+/// </summary>
+static class Servers
+{
+    public static string NewFolder()
+    {
+        string Folder = Path.Combine(Path.GetTempPath(), "ftpcp_" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Folder);
+        return Folder;
+    }
+
+    public static int FreePort()
+    {
+        TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        int Port = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return Port;
+    }
+
+    /// <summary>
+    /// Runs /usr/bin/python3 with the arguments and waits until the port takes connections.
+    /// </summary>
+    public static Process StartPython(string Arguments, int Port)
+    {
+        Process p = Process.Start(new ProcessStartInfo("/usr/bin/python3", Arguments) { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true });
+        p.BeginErrorReadLine();
+        p.BeginOutputReadLine();
+        for (int i = 0; i < 100; i++)
+        {
+            try
+            {
+                new TcpClient("127.0.0.1", Port).Close();
+                return p;
+            }
+            catch
+            {
+                Thread.Sleep(100);
+            }
+        }
+        throw new Exception("server did not start: " + Arguments);
+    }
+
+    public static Process StartFtp(string Folder, int Port)
+    {
+        return StartPython("-m pyftpdlib -i 127.0.0.1 -p " + Port + " -w -d " + Folder + " -u user -P secret", Port);
+    }
+
+    public static Process StartHttp(string Folder, int Port)
+    {
+        return StartPython("-m http.server " + Port + " --bind 127.0.0.1 -d " + Folder, Port);
+    }
+
+    public static Process StartErrorReportServer(string Folder, string Extra)
+    {
+        string Script = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/ErrorReportServer.py"));
+        return StartPython(Script + " " + Folder + " 4501 " + Extra, 4501);
+    }
+
+    public static void Stop(Process p)
+    {
+        try { p.Kill(); p.WaitForExit(); } catch { }
+    }
+
+    public static object Get(object Target, string Field)
+    {
+        return Target.GetType().GetField(Field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Target);
+    }
+
+    public static object Call(object Target, string Method, params object[] Args)
+    {
+        return Target.GetType().GetMethod(Method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Target, Args);
+    }
+
+    /// <summary>
+    /// Waits up to ten seconds for the condition.
+    /// </summary>
+    public static bool WaitFor(Func<bool> Condition)
+    {
+        for (int i = 0; i < 200 && !Condition(); i++)
+            Thread.Sleep(50);
+        return Condition();
+    }
+}
