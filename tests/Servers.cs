@@ -95,3 +95,50 @@ static class Servers
         return Condition();
     }
 }
+
+/// <summary>
+/// While it lives, a timer on the test's thread closes each message box that opens (keeping its
+/// text in Messages) and hands every other new dialog to Handle once, after the tick (a timer
+/// does not tick again while its handler runs a dialog).
+/// </summary>
+class DialogWatcher : IDisposable
+{
+    public System.Collections.Generic.List<string> Messages = new System.Collections.Generic.List<string>();
+    System.Collections.Generic.List<System.Windows.Forms.Form> gSeen = new System.Collections.Generic.List<System.Windows.Forms.Form>();
+    System.Windows.Forms.Timer gTimer = new System.Windows.Forms.Timer();
+    Action<System.Windows.Forms.Form> gHandle;
+    public Action<string> Closed;
+
+    public DialogWatcher(Action<System.Windows.Forms.Form> Handle)
+    {
+        gHandle = Handle;
+        gTimer.Interval = 100;
+        gTimer.Tick += Tick;
+        gTimer.Start();
+    }
+
+    void Tick(object sender, EventArgs e)
+    {
+        foreach (System.Windows.Forms.Form f in new System.Collections.ArrayList(System.Windows.Forms.Application.OpenForms))
+        {
+            if (gSeen.Contains(f) || !f.Visible)
+                continue;
+            gSeen.Add(f);
+            if (f.GetType().Name == "MessageBoxForm")
+            {
+                Messages.Add(f.Text + ": " + Servers.Get(f, "msgbox_text"));
+                f.Close();
+                if (Closed != null)
+                    Closed(Messages[Messages.Count - 1]);
+            }
+            else if (gHandle != null)
+                f.BeginInvoke(gHandle, f);
+        }
+    }
+
+    public void Dispose()
+    {
+        gTimer.Stop();
+        gTimer.Dispose();
+    }
+}
