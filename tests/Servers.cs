@@ -77,7 +77,10 @@ static class Servers
 
     public static object Get(object Target, string Field)
     {
-        return Target.GetType().GetField(Field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Target);
+        Type t = Target.GetType();
+        while (t.GetField(Field, BindingFlags.NonPublic | BindingFlags.Instance) == null)
+            t = t.BaseType;
+        return t.GetField(Field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Target);
     }
 
     public static object Call(object Target, string Method, params object[] Args)

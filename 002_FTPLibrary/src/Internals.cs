@@ -41,6 +41,7 @@ namespace FTP_Library
         private int gRemotePort;
         internal string gCurrentDirectoy;
         private int gReciveTimesSinceLastBufferSizeTime=0;
+        private string gReplyLeftOver = "";
 
         //private Vars, Connection
         internal Socket gClientSocket = null;
@@ -563,10 +564,9 @@ namespace FTP_Library
             try
             {
                 SetBinaryMode(true);
-                // SIZE is asked in binary type and the type is set back to ASCII afterwards. A 550
-                // answer gives -1, meaning no remote file exists.
+                // SIZE is asked in binary type, which STOR then keeps; the worker sets ASCII back
+                // when the upload is done. A 550 answer gives -1, meaning no remote file exists.
                 StartPos = InternalGetFileSize(RemoteFileName);
-                SetBinaryMode(false);
             }
             catch (Exception)
             {
@@ -941,7 +941,6 @@ namespace FTP_Library
             {
                 SetBinaryMode(true);
                 StartPos = InternalGetFileSize(RemoteFileName);
-                SetBinaryMode(false);
             }
             catch (Exception)
             {
@@ -1033,7 +1032,9 @@ namespace FTP_Library
                     {
                         // Send returns the number of bytes actually taken. That number, not the
                         // block size, is what advances the progress count.
-                        gBytesRecivedorSent += gWorkerSocket.Send(gByteBuffer, intBytes, SocketFlags.None);
+                        intBytes = gWorkerSocket.Send(gByteBuffer, intBytes, SocketFlags.None);
+                        gBytesRecivedorSent += intBytes;
+                        gTotalBytesSent += intBytes;
                     }
                     catch (Exception ex)
                     {
@@ -1057,7 +1058,6 @@ namespace FTP_Library
             }
 
             // Clean up
-            gTotalBytesRecived += intBytes;
             if (gWorkerSocket.Connected)
                 gWorkerSocket.Close();
             SystemUtils.EnableDeviceSleep();
@@ -1499,11 +1499,12 @@ namespace FTP_Library
             ReturnCode = SendCommand("PWD");
             if (ReturnCode.ReturnCode == 257)
             {
-                // The current directory is the text between the first two double quotes. For
-                // example, `257 "/pub" is current` gives "/pub".
+                // The current directory is the text between the first two double quotes, kept
+                // with backslashes like every remote path. For example, `257 "/pub" is current`
+                // gives "\pub".
                 int QuoteIndex1 = ReturnCode.ReturnText.IndexOf('"') + 1;
                 int QuoteIndex2 = ReturnCode.ReturnText.IndexOf('"', QuoteIndex1);
-                gCurrentDirectoy = ReturnCode.ReturnText.Substring(QuoteIndex1, QuoteIndex2 - QuoteIndex1);
+                gCurrentDirectoy = ReturnCode.ReturnText.Substring(QuoteIndex1, QuoteIndex2 - QuoteIndex1).Replace('/', '\\');
             }
             else
             {
@@ -1829,6 +1830,7 @@ namespace FTP_Library
             
             gConnected = false;
             gIsLocked = false;
+            gReplyLeftOver = "";
         }
 
         //Functions that deals with the private backend that is running the msg pump with the FTP Server
@@ -1837,7 +1839,9 @@ namespace FTP_Library
         {
             stFTPCmdReturn Result = new stFTPCmdReturn();
             Result.ReturnText = "";
-            String Raw = "";
+            // Text the server sent after the previous reply is this reply's start.
+            String Raw = gReplyLeftOver;
+            gReplyLeftOver = "";
             int BytesRec = 0;
 
             //Start timeout timer, create and use a timer that performe a callback every 1000ms
@@ -1845,7 +1849,7 @@ namespace FTP_Library
             //the gLastDataRecived buffer
             gLastDataRecived = DateTime.Now;
             gTime.Change(1000, 1000);
-            while (true)
+            while (!Raw.EndsWith("\n") || (gClientSocket != null && gClientSocket.Available != 0))
             {
                 try
                 {
@@ -1884,6 +1888,19 @@ namespace FTP_Library
             // walks back to the last line longer than 4 characters, because a multi-line reply
             // carries its final code there.
             string[] RawStrings = Raw.Split(chars);                
+            // A reply ends at its first line that holds the code and a space. What came after it,
+            // such as the 226 that follows a 125 at once, is kept for the next ReadReply.
+            for (int k = 0; k < RawStrings.Length - 1; k++)
+            {
+                if (RawStrings[k].Length > 3 && Char.IsDigit(RawStrings[k][0]) && RawStrings[k][3] == ' ')
+                {
+                    gReplyLeftOver = String.Join("\n", RawStrings, k + 1, RawStrings.Length - k - 1);
+                    Raw = RawStrings[k];
+                    Array.Resize(ref RawStrings, k + 2);
+                    RawStrings[k + 1] = "";
+                    break;
+                }
+            }
 
             int i = RawStrings.Length - 1;
             // Index 0 is never picked by this loop. For a single-line reply Raw keeps the whole
