@@ -240,6 +240,11 @@ namespace FTP_Client_Pocket {
               Settings.UIScale = 1;
 
             Settings.LastLocalFolder = reader.GetAttribute("LastLocalFolder");
+
+            // Written by WriteFile as ExVersion.ToString(), e.g. "1.2.3.4 BETA".
+            temp = reader.GetAttribute("SkipBellow");
+            if (temp != null)
+              Settings.SkipBellow = UtilFunctions.GetExVersionFromString(temp);
           }
         }
       }

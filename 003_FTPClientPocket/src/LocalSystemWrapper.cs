@@ -163,7 +163,7 @@ namespace FTP_Client_Pocket
                 tTmpStruct.Date = FI.CreationTime.ToString();
                 tTmpStruct.FileSize = FI.Length;
                 tTmpStruct.IsFolder = false;
-                tTmpStruct.Name = FI.FullName;
+                tTmpStruct.Name = FI.FullName.Replace(Path.DirectorySeparatorChar, '\\');
                 TransFoldersAndFiles.Files[indexer] = tTmpStruct;
                 indexer++;
             }
@@ -172,7 +172,7 @@ namespace FTP_Client_Pocket
             {
                 tTmpStruct = new FTP_Library.stDirItem();
                 tTmpStruct.IsFolder = true;
-                tTmpStruct.Name = DI.FullName;
+                tTmpStruct.Name = DI.FullName.Replace(Path.DirectorySeparatorChar, '\\');
                 TransFoldersAndFiles.Folders[indexer] = tTmpStruct;
                 indexer++;
             }
@@ -208,7 +208,7 @@ namespace FTP_Client_Pocket
             {
                 // The cut position is taken from the first entry only, since all entries share the
                 // same parent path.
-                i = dirs[0].LastIndexOf("\\") + 1;
+                i = dirs[0].LastIndexOf(Path.DirectorySeparatorChar) + 1;
                 foreach (string dir in dirs)
                 {
                     liststr[fdi].FileSize = 0;
@@ -224,7 +224,7 @@ namespace FTP_Client_Pocket
             }
             if (files.Length > 0)
             {
-                i = files[0].LastIndexOf("\\") + 1;
+                i = files[0].LastIndexOf(Path.DirectorySeparatorChar) + 1;
                 foreach (string file in files)
                 {
                     try

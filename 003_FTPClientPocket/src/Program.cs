@@ -27,7 +27,7 @@ namespace FTP_Client_Pocket
             if (ex != null)
             {
                 AppErrorReport.SubmitError m_Error = new AppErrorReport.SubmitError();
-                m_Error.HostApplicationDataFolder = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\www.appvendor.example";
+                m_Error.HostApplicationDataFolder = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\www.SolreRen.com";
                 m_Error.ApplicationName = System.Reflection.Assembly.GetExecutingAssembly().GetName().Name;
                 m_Error.ApplicationVersion = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
                 m_Error.CloseApplicationWhenDone = true;
