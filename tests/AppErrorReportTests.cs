@@ -21,6 +21,7 @@ public class AppErrorReportTests : IDisposable
     {
         if (gServer != null)
             Servers.Stop(gServer);
+        Directory.Delete(gFolder, true);
     }
 
     SubmitError NewSubmitError(int Reports)

@@ -29,6 +29,8 @@ public class FTPLibraryTests : IDisposable
     {
         gClient.Disconnect();
         Servers.Stop(gServer);
+        Directory.Delete(gRoot, true);
+        Directory.Delete(gLocal, true);
     }
 
     void Connect(eFTPMode Mode)

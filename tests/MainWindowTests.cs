@@ -38,6 +38,8 @@ public class MainWindowTests : IDisposable
     {
         gWindow.Close();
         Servers.Stop(gServer);
+        foreach (string Folder in new[] { gConfig, gRoot, gLocal })
+            Directory.Delete(Folder, true);
     }
 
     string SitesFile()

@@ -22,6 +22,7 @@ public class SolreRenTests : IDisposable
     public void Dispose()
     {
         Servers.Stop(gHttp);
+        Directory.Delete(gFolder, true);
     }
 
     WebUpdateCheck.UpdateCheckDone Check(string Stable, string Beta, string SkipBeta, params string[] Urls)
