@@ -36,7 +36,7 @@ static class Servers
     /// </summary>
     public static Process StartPython(string Arguments, int Port)
     {
-        Process p = Process.Start(new ProcessStartInfo("/usr/bin/python3", Arguments) { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true });
+        Process p = Process.Start(new ProcessStartInfo("/usr/bin/python3", Arguments) { WorkingDirectory = "/", UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true });
         p.BeginErrorReadLine();
         p.BeginOutputReadLine();
         for (int i = 0; i < 100; i++)
