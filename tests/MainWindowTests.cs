@@ -277,6 +277,7 @@ public class MainWindowTests : IDisposable
         finally
         {
             Servers.Stop(Http);
+            Directory.Delete(Web, true);
         }
     }
 }
