@@ -242,6 +242,27 @@ public class MainWindowTests : IDisposable
     }
 
     [Fact]
+    public void StartSendsTheSavedCrashReports()
+    {
+        string Vendor = Path.Combine(gConfig, "www.SolreRen.com");
+        gWindow.Close();
+        new AppErrorReport.SubmitError { HostApplicationDataFolder = Vendor, ApplicationName = "FTPClientPocket", ApplicationVersion = "1.0.0.0" }.AddExeception(new Exception("saved crash"), "before start");
+        File.WriteAllText(SitesFile(), File.ReadAllText(SitesFile()).Replace("SendCrashReports=\"False\"", "SendCrashReports=\"True\""));
+        Environment.SetEnvironmentVariable("DTCLIENT_HOST", "127.0.0.1");
+        Process Reports = Servers.StartErrorReportServer(Path.Combine(gConfig, "received"), "");
+        try
+        {
+            Start();
+            Assert.True(Servers.WaitFor(() => Directory.GetFiles(Path.Combine(Vendor, "ErrorReports")).Length == 0));
+            Assert.Contains("saved crash", File.ReadAllText(Directory.GetFiles(Path.Combine(gConfig, "received"))[0]));
+        }
+        finally
+        {
+            Servers.Stop(Reports);
+        }
+    }
+
+    [Fact]
     public void UpdateCheckOffersTheBetaAndKeepsTheSkippedVersion()
     {
         string Web = Servers.NewFolder();
