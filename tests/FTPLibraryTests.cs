@@ -2,6 +2,8 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using FTP_Library;
 using Xunit;
 
@@ -71,6 +73,34 @@ public class FTPLibraryTests : IDisposable
         Assert.Equal(@"\", gClient.CurrentDirectory);
         gClient.gFTPMode = eFTPMode.Active;
         Assert.True(Find(gClient.GetFileList(), "sub").IsFolder);
+    }
+
+    /// <summary>
+    /// Reached through the machine's own network address (the one Internals puts in PORT), the
+    /// client picks active mode by itself.
+    /// </summary>
+    [Fact]
+    public void GoesActiveOnTheOwnAddressAndTransfers()
+    {
+        string Own = Dns.GetHostEntry(Dns.GetHostName()).AddressList.First(a => a.AddressFamily == AddressFamily.InterNetwork).ToString();
+        int Port = Servers.FreePort();
+        Process Server = Servers.StartFtp(gRoot, Port, Own);
+        try
+        {
+            gClient.Connect(Own, Port, "user", "secret");
+            Assert.Equal(eFTPMode.Active, gClient.gFTPMode);
+            Assert.True(Find(gClient.GetFileList(), "sub").IsFolder);
+            string Local = Path.Combine(gLocal, "copy.bin");
+            Assert.True(Transfer(() => gClient.Download(@"\a file.bin", Local)));
+            Assert.Equal(gData, File.ReadAllBytes(Local));
+            Assert.True(Transfer(() => gClient.Upload(Local, @"\sub\up.bin")));
+            Assert.Equal(gData, File.ReadAllBytes(Path.Combine(gRoot, "sub", "up.bin")));
+        }
+        finally
+        {
+            gClient.Disconnect();
+            Servers.Stop(Server);
+        }
     }
 
     [Fact]

@@ -183,7 +183,7 @@ public class MainWindowTests : IDisposable
     }
 
     [Fact]
-    public void CreatesDeletesAndRenamesOnBothSides()
+    public void CreatesDeletesAndRenamesOnBothSidesAndTellsALocalFailure()
     {
         Connect();
         foreach (string Side in new[] { "lvLocal", "lvRemote" })
@@ -206,6 +206,16 @@ public class MainWindowTests : IDisposable
             Assert.False(System.IO.File.Exists(Path.Combine(Folder, "renamed.txt")));
             Assert.DoesNotContain("renamed.txt", Names(Side));
         }
+
+        // A folder that isn't empty can't be deleted, nor renamed by the local side; each says so.
+        TextBox Console = (TextBox)Servers.Get(Servers.Get(gWindow, "tbConsole"), "gTextBox");
+        Select("lvLocal", "lsub");
+        Click(gWindow, "miDelete");
+        Assert.Contains("Could not delete", Console.Text);
+        Select("lvLocal", "lsub");
+        WithName("moved", "miRename");
+        Assert.Contains("Could not rename", Console.Text);
+        Assert.True(Directory.Exists(Path.Combine(gLocal, "lsub")));
     }
 
     [Fact]

@@ -10,8 +10,8 @@ using Xunit;
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 /// <summary>
-/// Starts the servers from Debian's packages (and the error-report stand-in) on 127.0.0.1, and
-/// reaches the private members of the forms under test.
+/// Starts the servers from Debian's packages (and the error-report stand-in), on 127.0.0.1 unless
+/// an address is given, and reaches the private members of the forms under test.
 /// </summary>
 static class Servers
 {
@@ -34,7 +34,7 @@ static class Servers
     /// <summary>
     /// Runs /usr/bin/python3 with the arguments and waits until the port takes connections.
     /// </summary>
-    public static Process StartPython(string Arguments, int Port)
+    public static Process StartPython(string Arguments, int Port, string Address = "127.0.0.1")
     {
         Process p = Process.Start(new ProcessStartInfo("/usr/bin/python3", Arguments) { WorkingDirectory = "/", UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true });
         p.BeginErrorReadLine();
@@ -43,7 +43,7 @@ static class Servers
         {
             try
             {
-                new TcpClient("127.0.0.1", Port).Close();
+                new TcpClient(Address, Port).Close();
                 return p;
             }
             catch
@@ -54,9 +54,9 @@ static class Servers
         throw new Exception("server did not start: " + Arguments);
     }
 
-    public static Process StartFtp(string Folder, int Port)
+    public static Process StartFtp(string Folder, int Port, string Address = "127.0.0.1")
     {
-        return StartPython("-m pyftpdlib -i 127.0.0.1 -p " + Port + " -w -d " + Folder + " -u user -P secret", Port);
+        return StartPython("-m pyftpdlib -i " + Address + " -p " + Port + " -w -d " + Folder + " -u user -P secret", Port, Address);
     }
 
     public static Process StartHttp(string Folder, int Port)

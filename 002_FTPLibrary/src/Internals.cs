@@ -287,6 +287,8 @@ namespace FTP_Library
             gActiveModeListener.Stop();
             gActiveModeListener = null;
             gTotalBytesRecived += BytesRecived;
+            // The server's closing reply to LIST is read, as the passive listing does.
+            ReadReply();
 
             try
             {

@@ -420,10 +420,8 @@ namespace FTP_Client_Pocket
             stDirItem Item;
             if (IsLocalSide() && GetSelected(lvLocal, gLocalSystem.CurrentDirectory, out Item))
             {
-                if (Item.IsFolder)
-                    gLocalSystem.RemoveDir(Item.Name);
-                else
-                    gLocalSystem.DeleteFile(Item.Name);
+                if (Item.IsFolder ? !gLocalSystem.RemoveDir(Item.Name) : !gLocalSystem.DeleteFile(Item.Name))
+                    tbConsole.AddLine("Could not delete " + Item.Name);
             }
             else if (!IsLocalSide() && IsConnected() && GetSelected(lvRemote, gFTPClient.CurrentDirectory, out Item))
             {
@@ -455,7 +453,10 @@ namespace FTP_Client_Pocket
                 return;
             string NewName = GetFullPath(Folder, Dialog.FolderName.Trim());
             if (IsLocalSide())
-                gLocalSystem.MoveFile(Item.Name, NewName);
+            {
+                if (!gLocalSystem.MoveFile(Item.Name, NewName))
+                    tbConsole.AddLine("Could not rename " + Item.Name + " to " + NewName);
+            }
             else
                 gFTPClient.RenameFile(Item.Name, NewName);
             RefreshLists();
