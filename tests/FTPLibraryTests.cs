@@ -187,7 +187,7 @@ public class FTPLibraryTests : IDisposable
         string Speed = null, Left = null;
         gClient.cbFileProgress = (Pos, Size) => { Speed = gClient.GetSpeedString(); Left = gClient.GetTimeleftString(); };
         Assert.True(Transfer(() => gClient.Download(@"\big.bin", Path.Combine(gLocal, "big.bin"))));
-        Assert.Matches(@"^\d+ (Bytes|Kb`s|Mb`s)$", Speed);
+        Assert.Matches(@"^\d+(\.\d+)? (Bytes|Kb`s|Mb`s)$", Speed);
         Assert.Matches(@"^\d+:\d\d:\d\d$", Left);
         Assert.Equal(512, ((byte[])Servers.Get(gClient, "gByteBuffer")).Length);
     }

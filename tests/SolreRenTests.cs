@@ -1,6 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using System.Windows.Forms;
 using SolreRen.AutomaticUpdateSystems;
@@ -92,6 +95,53 @@ public class SolreRenTests : IDisposable
         Downloader.Download("http://127.0.0.1:" + gPort + "/missing.bin");
         Assert.True(Servers.WaitFor(() => Error != HttpDownloader.eDownloadStatus.NoErrors));
         Assert.Equal(HttpDownloader.eDownloadStatus.FileNotThere, Error);
+
+        // With no length sent, the blocks still reach the file.
+        byte[] Block = new byte[2048];
+        new Random(3).NextBytes(Block);
+        Downloader.DownloadFile("http://127.0.0.1:" + ServeWithoutLength(Block, 2, new ManualResetEvent(true)) + "/", Target);
+        Assert.True(Servers.WaitFor(() => Done == 3));
+        Assert.Equal(Block.Concat(Block).Concat(Block), File.ReadAllBytes(Target));
+
+        // Disposed during a download, the worker stops and lets the file go.
+        ManualResetEvent Go = new ManualResetEvent(false);
+        Downloader.DownloadFile("http://127.0.0.1:" + ServeWithoutLength(Block, 5, Go) + "/", Target);
+        Thread.Sleep(500);
+        Downloader.Dispose();
+        Go.Set();
+        Thread.Sleep(1500);
+        Assert.True(new FileInfo(Target).Length < 6 * Block.Length);
+    }
+
+    /// <summary>
+    /// Answers one request with no Content-Length: the head and a block, then, once Go is set,
+    /// Blocks more blocks 100 ms apart, and closes.
+    /// </summary>
+    static int ServeWithoutLength(byte[] Block, int Blocks, ManualResetEvent Go)
+    {
+        TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        new Thread(() =>
+        {
+            try
+            {
+                using (Socket s = l.AcceptSocket())
+                {
+                    s.Receive(new byte[4096]);
+                    s.Send(System.Text.Encoding.ASCII.GetBytes("HTTP/1.0 200 OK\r\n\r\n"));
+                    s.Send(Block);
+                    Go.WaitOne(5000);
+                    for (int i = 0; i < Blocks; i++)
+                    {
+                        Thread.Sleep(100);
+                        s.Send(Block);
+                    }
+                }
+            }
+            catch { }
+            l.Stop();
+        }).Start();
+        return ((IPEndPoint)l.LocalEndpoint).Port;
     }
 
     [Fact]
@@ -114,10 +164,14 @@ public class SolreRenTests : IDisposable
             Assert.DoesNotContain("line 0\r", Text);
             Assert.True(Text.Split('\n').Length < 30);
 
+            Box.LogFile.WriteToConsole = true;
             Box.ConsoleOverride = true;
             Console.WriteLine("from the console");
+            Box.ConsoleOverride = false;
+            Console.WriteLine("after the console");
             Console.SetOut(Old);
             Assert.Contains("from the console", ((TextBox)Servers.Get(Box, "gTextBox")).Text);
+            Assert.DoesNotContain("after the console", ((TextBox)Servers.Get(Box, "gTextBox")).Text);
             Box.LogFile.Dispose();
             string Log = File.ReadAllText(Directory.GetFiles(gFolder, "box*.txt")[0]);
             Assert.Contains("line 0", Log);
@@ -142,17 +196,23 @@ public class SolreRenTests : IDisposable
     }
 
     [Fact]
-    public void SimpleXmlKeepsNewlinesThroughARoundTrip()
+    public void SimpleXmlKeepsValuesThroughARoundTrip()
     {
         SimpleXML Doc = new SimpleXML();
         int Line = Doc.AddLine();
         Doc.SetItemString(Line, "Text", "two\nlines");
+        Doc.SetItemString(Line, "Quote", "say \"hi\" & go");
+        Doc.SetItemString(Line, "After", "kept");
+        Doc.SetItemString(Doc.AddLine(), "a", "b");
         Doc.SetItemString(Doc.AddLine(), "Name", "second");
         SimpleXML Back = new SimpleXML();
         Back.FromString(Doc.ToString());
-        Assert.Equal(2, Back.Count);
+        Assert.Equal(3, Back.Count);
         Assert.Equal("two\nlines", Back.GetItemString(0, "Text"));
-        Assert.Equal("second", Back.GetItemString(1, "Name"));
+        Assert.Equal("say \"hi\" & go", Back.GetItemString(0, "Quote"));
+        Assert.Equal("kept", Back.GetItemString(0, "After"));
+        Assert.Equal("b", Back.GetItemString(1, "a"));
+        Assert.Equal("second", Back.GetItemString(2, "Name"));
     }
 
     [Fact]
@@ -161,6 +221,7 @@ public class SolreRenTests : IDisposable
         ExVersion Low = new ExVersion("1.2.3.4", false), High = new ExVersion("1.2.10.0", true);
         Assert.True(High > Low && Low < High && High >= Low && Low <= High && Low != High);
         Assert.True(new ExVersion("1.2.3.4", true) == Low);
+        Assert.True(Low != null && !(Low == null));
         Assert.Equal("1.2.3.4 Stable", Low.ToString());
         Assert.Equal("1.2.10.0 BETA", High.ToString());
     }
@@ -177,7 +238,7 @@ public class SolreRenTests : IDisposable
         Assert.Equal("1.5kB", UtilFunctions.GetFileSize(1536));
         Assert.Equal("1 Kb", UtilFunctions.GetSizeString(1500));
         Assert.Equal("1.5 Mb", UtilFunctions.GetSizeString(1536 * 1024));
-        Assert.Equal("4 Mb`s", UtilFunctions.ConvertToSpeedString(5000000));
+        Assert.Equal("4.76 Mb`s", UtilFunctions.ConvertToSpeedString(5000000));
         Assert.Equal("1:05:07", UtilFunctions.GetTimeSpanString(new TimeSpan(1, 5, 7)));
         Assert.Equal("file.txt", UtilFunctions.GetFileNameShort(@"\a\file.txt"));
         Assert.Equal(21, UtilFunctions.GetIntFromString("-5", 21));
@@ -192,6 +253,8 @@ public class SolreRenTests : IDisposable
     public void TimeLeftGivesSpeedAndTimeLeft()
     {
         TimeLeft Left = new TimeLeft();
+        // A first sample of 0, as at a transfer's start, gives way to the next.
+        Left.AddSample(0);
         Left.AddSample(1000000);
         Thread.Sleep(1100);
         Left.AddSample(3000000);

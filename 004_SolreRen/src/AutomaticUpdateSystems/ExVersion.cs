@@ -82,6 +82,9 @@ namespace SolreRen.AutomaticUpdateSystems
         #region Compare functions
         public static bool operator ==(ExVersion V1, ExVersion V2)
         {
+            // A null is equal only to another null.
+            if (ReferenceEquals(V1, null) || ReferenceEquals(V2, null))
+                return ReferenceEquals(V1, V2);
             if (V1.Version == V2.Version)
             {
                 return true;
@@ -94,6 +97,8 @@ namespace SolreRen.AutomaticUpdateSystems
 
         public static bool operator !=(ExVersion V1, ExVersion V2)
         {
+            if (ReferenceEquals(V1, null) || ReferenceEquals(V2, null))
+                return !ReferenceEquals(V1, V2);
             if (V1.Version == V2.Version)
             {
                 return false;

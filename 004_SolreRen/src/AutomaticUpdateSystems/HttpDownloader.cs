@@ -149,13 +149,14 @@ namespace SolreRen.AutomaticUpdateSystems
 
         /// <summary>
         /// The worker thread is not joined, so it may still be running after Dispose returns. The
-        /// Disposing status stops its final success callback.
+        /// Disposing status stops its final success callback, and the stop flag, raised after the
+        /// fields are cleared, ends it at its next read.
         /// </summary>
         public void Dispose()
         {
             this.gDownloadStatus = eDownloadStatus.Disposing;
-            this.Stop();
             this.ClearGlobalVariables();
+            this.Stop();
             this.gIsWorking = false;
         }
 
@@ -200,6 +201,8 @@ namespace SolreRen.AutomaticUpdateSystems
             }
             catch (WebException wEx)
             {
+                if (wEx.Response != null)
+                    wEx.Response.Close();
                 if (RemoteFileResponse != null)
                     RemoteFileResponse.Close();
                 if (RemoteFileRequest != null)
@@ -267,10 +270,10 @@ namespace SolreRen.AutomaticUpdateSystems
                     this.gDownloadedContent = new byte[eTotalBytes];
                 }
             }
-            else if (eTotalBytes == -1)
+            else if (this.gDownloadToMemory)
             {
-                // Without a length the data goes to a growing MemoryStream that is copied to
-                // DownloadedContent at the end. This takes precedence over the file.
+                // Without a length, a download to memory goes to a growing MemoryStream that is
+                // copied to DownloadedContent at the end; a download to a file writes each block.
                 gWriteToMemoryBuffer = true;
                 this.gBuffer = new MemoryStream(BufferSize);
             }
@@ -287,6 +290,9 @@ namespace SolreRen.AutomaticUpdateSystems
             {
                 if (this.gStopDownload)
                 {
+                    if (eSrToLocalFile != null)
+                        eSrToLocalFile.Close();
+                    RemoteFileResponse.Close();
                     return;
                 }
 
@@ -299,6 +305,8 @@ namespace SolreRen.AutomaticUpdateSystems
                     }
                     catch
                     {
+                        if (eSrToLocalFile != null)
+                            eSrToLocalFile.Close();
                         if (RemoteFileResponse != null)
                             RemoteFileResponse.Close();
                         if (RemoteFileRequest != null)
@@ -315,6 +323,8 @@ namespace SolreRen.AutomaticUpdateSystems
                     }
                     catch
                     {
+                        if (eSrToLocalFile != null)
+                            eSrToLocalFile.Close();
                         if (RemoteFileResponse != null)
                             RemoteFileResponse.Close();
                         if (RemoteFileRequest != null)
@@ -334,6 +344,8 @@ namespace SolreRen.AutomaticUpdateSystems
                         }
                         catch
                         {
+                            if (eSrToLocalFile != null)
+                                eSrToLocalFile.Close();
                             if (RemoteFileResponse != null)
                                 RemoteFileResponse.Close();
                             if (RemoteFileRequest != null)

@@ -50,7 +50,7 @@ namespace SolreRen.AutomaticUpdateSystems
             {
                 // Any older version lands here and shows no rating at all.
                 this.lUpdateStatusValue.Visible = false; 
-                this.lUpdateStatusValue.Visible = false;
+                this.lUpdateType.Visible = false;
             }
         }
 

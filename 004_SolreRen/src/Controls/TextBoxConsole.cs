@@ -111,7 +111,7 @@ namespace SolreRen.Controls
             set
             {
                 // Each true creates a new writer and calls Console.SetOut. Setting false closes
-                // the writer but does not call Console.SetOut again.
+                // the writer and gives the console back its standard output.
                 if (value == true)
                 {
                     gUseConsoleOverride = true;
@@ -126,6 +126,7 @@ namespace SolreRen.Controls
                     if (gConsoleOverrider != null)
                     {
                         gConsoleOverrider.Close();
+                        Console.SetOut(new StreamWriter(Console.OpenStandardOutput()) { AutoFlush = true });
                     }
                 }
             }
@@ -137,7 +138,10 @@ namespace SolreRen.Controls
         protected override void Dispose(bool disposing)
         {
             // The control disposes LogFile here, so that writer should not be shared with anything
-            // that outlives the control.
+            // that outlives the control. The console is given back first, so that it no longer
+            // writes here.
+            if (gUseConsoleOverride)
+                ConsoleOverride = false;
             base.Dispose(disposing);
             if (gLogFileWriter != null)
             {
@@ -175,7 +179,10 @@ namespace SolreRen.Controls
             // Write Log File
             if (gWriteToFile == true)
             {
-                // LogFile must be set whenever LogToFile is true.
+                // LogFile must be set whenever LogToFile is true. With the console taken over, the
+                // writer's own console copy would come back here without end.
+                if (gUseConsoleOverride)
+                    gLogFileWriter.WriteToConsole = false;
                 gLogFileWriter.Write(NewLine);
             }
         }
@@ -225,6 +232,8 @@ namespace SolreRen.Controls
             // Write Log File
             if (gWriteToFile == true)
             {
+                if (gUseConsoleOverride)
+                    gLogFileWriter.WriteToConsole = false;
                 gLogFileWriter.WriteLine(NewLine);
             }
         }
@@ -259,6 +268,7 @@ namespace SolreRen.Controls
             // Get avrage height of text
             Graphics g = this.CreateGraphics();
             SizeF TextSize = g.MeasureString("abcdefhilklmonpqstøæå012346789", this.Font);
+            g.Dispose();
             // The height of the sample string stands for one text line.
             int line_height = (int)TextSize.Height;
 

@@ -66,6 +66,14 @@ namespace SolreRen.UtilityClasses
         }
 
         /// <summary>
+        /// A single character goes to the Write callback as well
+        /// </summary>
+        public override void Write(char value)
+        {
+            eWrite(value.ToString());
+        }
+
+        /// <summary>
         /// Pass the text on to the WriteLine callback
         /// </summary>
         /// <param name="value">Message that would have been Written+NewLine to console show</param>

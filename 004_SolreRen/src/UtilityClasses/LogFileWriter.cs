@@ -69,7 +69,7 @@ namespace SolreRen.UtilityClasses
             {
                 UpdateFileName();
                 if (!this.gFatalError && this.gFileStream != null)
-                    this.gFileStream.WriteLine(NewLine);
+                    this.gFileStream.Write(NewLine);
             }
         }
         public void WriteLine(string NewLine)

@@ -116,12 +116,13 @@ namespace SolreRen.UtilityClasses
             // split up into lines
             string[] ContentLine = RawContent.Split(gSplitterChar);
 
-            // Lines of 5 characters or fewer are skipped and get no line index. A blank line
-            // between two entries therefore does not shift later line numbers.
+            // Lines of 3 characters or fewer, too short for an item such as a="", are skipped and
+            // get no line index. A blank line between two entries therefore does not shift later
+            // line numbers.
             for (int i = 0; i < ContentLine.Length; i++)
             {
                 // Check that ther is content on the line
-                if (ContentLine[i].Length > 5)
+                if (ContentLine[i].Length > 3)
                 {
                     // Because we got content get ready for it
                     int LineIndex = AddLine();
@@ -173,8 +174,9 @@ namespace SolreRen.UtilityClasses
                             break; // error free
                         }
 
-                        // The value ends at the next quote, so a stored value cannot hold a '"'.
-                        Value = ContentLine[i].Substring(Temp, TempEnd - Temp);
+                        // The value ends at the next quote; ToString writes a '"' in a value as
+                        // &quot; and a '&' as &amp;.
+                        Value = ContentLine[i].Substring(Temp, TempEnd - Temp).Replace("&quot;", "\"").Replace("&amp;", "&");
 
                         LastOffset = TempEnd + 1;
 
@@ -200,7 +202,7 @@ namespace SolreRen.UtilityClasses
             {
                 for (int i = 0; i < CurLine.Items.Count; i++)
                 {
-                    Ret.Append(CurLine.Items[i].Name + "=\"" + CurLine.Items[i].Text + "\"");
+                    Ret.Append(CurLine.Items[i].Name + "=\"" + CurLine.Items[i].Text.Replace("&", "&amp;").Replace("\"", "&quot;") + "\"");
                 }
                 Ret.Append("\r\n");
             }

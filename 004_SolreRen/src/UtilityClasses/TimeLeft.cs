@@ -22,8 +22,8 @@ namespace SolreRen.UtilityClasses
         }
 
         /// <summary>
-        /// The start sample is the first one after a clear. Every later AddSample overwrites the
-        /// end sample.
+        /// The start sample is the first one after a clear, or the next one while it is 0. Every
+        /// later AddSample overwrites the end sample.
         /// </summary>
         private SampleInfo gStartSample;
         private SampleInfo gEndSample;
@@ -54,8 +54,8 @@ namespace SolreRen.UtilityClasses
         /// <param name="NewSample">the sample to add, this is often Downloaded to now Ammounts</param>
         public void AddSample(long NewSample)
         {
-            // first time sample info
-            if (gStartSample.SampleAdded == false)
+            // first time sample info; a start of 0 is not ready, so the next sample replaces it
+            if (gStartSample.SampleAdded == false || gStartSample.Sample == 0)
             {
                 gStartSample.Sample = NewSample;
                 gStartSample.SampleTime = DateTime.Now;
@@ -192,6 +192,8 @@ namespace SolreRen.UtilityClasses
 
                 // calculate secs
                 gTempTimeSpan = new TimeSpan(0, 0, gLastSecoundsSample);
+                // The next countdown is measured from this moment.
+                gLastTimeLeftGotten = DateTime.Now;
 
             }
             else
@@ -202,15 +204,15 @@ namespace SolreRen.UtilityClasses
                 // and subtracting it from time left
                 gTempTimeSpan = (DateTime.Now - gLastTimeLeftGotten);
 
-                // Example: an estimate of 100 s read again 3.4 s later gives 97 s.
+                // Example: an estimate of 100 s read again 3.4 s later gives 97 s. Only the whole
+                // seconds taken off move the reference time on, so frequent calls still count down.
                 gLastSecoundsSample -= (int)(gTempTimeSpan.TotalSeconds);
+                gLastTimeLeftGotten = gLastTimeLeftGotten.AddSeconds((int)(gTempTimeSpan.TotalSeconds));
 
                 gTempTimeSpan = new TimeSpan(0, 0, gLastSecoundsSample);
             }
 
             gUpdateTimeLeft = false;
-            // The next countdown is measured from this moment.
-            gLastTimeLeftGotten = DateTime.Now;
 
             return gTempTimeSpan;
         }

@@ -65,10 +65,11 @@ namespace SolreRen.UtilityClasses
             if (Splits.Length != 4)
                 return false;
 
+            int Part;
             for (int i = 0; i < Splits.Length; i++)
             {
-                // An empty part is all digits by this test, so "1..2.3" passes the check here.
-                if (!IsDigitOnly(Splits[i]))
+                // An empty part, as in "1..2.3", or one too large for an int is refused as well.
+                if (!IsDigitOnly(Splits[i]) || !int.TryParse(Splits[i], out Part))
                     return false;
             }
 
@@ -147,9 +148,8 @@ namespace SolreRen.UtilityClasses
         }
 
         /// <summary>
-        /// The value is integer-divided by 1024 and then by 1000, so the megabyte figure is always
-        /// whole and the decimal-point search never finds one. For example, 5000000 gives 4882 and
-        /// then "4 Mb`s".
+        /// The value is divided by 1024 twice, the megabytes keeping two decimals. For example,
+        /// 5000000 gives 4882 and then "4.76 Mb`s".
         /// </summary>
         public static string ConvertToSpeedString(long BytesPrSec)
         {
@@ -162,10 +162,10 @@ namespace SolreRen.UtilityClasses
             if (BytesPrSec < 1000)
                 return (BytesPrSec + " Kb`s");
 
-            BytesPrSec = BytesPrSec / 1000;
+            double MbPrSec = (double)BytesPrSec / 1024;
 
             //Get the decimal data
-            Dummy = BytesPrSec.ToString();
+            Dummy = MbPrSec.ToString();
             int pos = Dummy.IndexOf(',');
             if (pos == -1)
                 pos = Dummy.IndexOf('.');
@@ -252,15 +252,16 @@ namespace SolreRen.UtilityClasses
             if (Value == null || Value.Length == 0)
                 return DefaultValue;
 
-            // Only plain digits are accepted, so signs and spaces give the default. A digit string
-            // too large to fit still throws in Parse.
+            // Only plain digits are accepted, so signs and spaces give the default, as does a digit
+            // string too large to fit.
             foreach (char c in Value)
             {
                 if (!char.IsDigit(c))
                     return DefaultValue;
             }
 
-            return int.Parse(Value);
+            int Result;
+            return int.TryParse(Value, out Result) ? Result : DefaultValue;
         }
 
         public static long GetLongFromString(string Value, int DefaultValue)
