@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 using AppErrorReport;
 using Xunit;
@@ -44,7 +45,7 @@ public class AppErrorReportTests : IDisposable
     public void ReportsAreSavedEncryptedAndLoadedBack()
     {
         SubmitError Submit = NewSubmitError(1);
-        Submit.AddExeception(new ArgumentException("second"), "no culture");
+        Submit.AddExeception(new ArgumentException("second \"quoted\""), "no culture");
         string[] Files = Directory.GetFiles(gReports, "*.erf2");
         Assert.Equal(2, Files.Length);
         Assert.DoesNotContain("crash 0", File.ReadAllText(Files[0]) + File.ReadAllText(Files[1]));
@@ -61,7 +62,8 @@ public class AppErrorReportTests : IDisposable
         Assert.Contains("crash 0", Back[0].Execption);
         Assert.False(string.IsNullOrEmpty(Back[0].DateOfError));
         Assert.Equal("", Other[0].CultureOfMachine);
-        Assert.Contains("second", Other[0].Execption);
+        Assert.Contains("second \"quoted\"", Other[0].Execption);
+        Assert.Equal("no culture", Other[0].ExtraInformation);
 
         File.WriteAllText(Files[0], "damaged");
         Assert.Empty(AppErrorReportFile.LoadFile(Files[0]));
@@ -78,13 +80,24 @@ public class AppErrorReportTests : IDisposable
             Doc.SetItemString(Line, "Execption", Fields[2]);
         }
         Assert.Single(AppErrorReportFile.GetErrorReportsFromSXML(ref Doc));
+        Doc = new SimpleXML();
+        Doc.FromString("ApplicationName=\"\"ApplicationVersion=\"1\"\r\n");
+        Assert.Equal("1", Doc.GetItemString(0, "ApplicationVersion"));
+
+        // The date is optional: a report without one is saved and loaded back.
+        string NoDate = Path.Combine(gReports, "nodate.erf2");
+        AppErrorReportFile.SaveFile(NoDate, new Constants.stErrorReport { ApplicationName = "a", ApplicationVersion = "1", Execption = "e" });
+        Assert.Equal("e", AppErrorReportFile.LoadFile(NoDate).Single().Execption);
     }
 
-    bool? Send(SubmitError Submit)
+    bool? Send(SubmitError Submit, bool Background = true)
     {
         bool? Result = null;
         Submit.cbDoneWithSubmition = Ok => Result = Ok;
-        Submit.BackgroundCheckForOldFiles();
+        if (Background)
+            Submit.BackgroundCheckForOldFiles();
+        else
+            Submit.SendErrorReport(false);
         Assert.True(Servers.WaitFor(() => Result != null));
         return Result;
     }
@@ -104,6 +117,25 @@ public class AppErrorReportTests : IDisposable
         Assert.Contains("crash 0", Stored);
         Assert.Contains("crash 1", Stored);
         Assert.Equal(Constants.eReturnUpdateType.NoUpdate, Submit.UpdateType);
+    }
+
+    [Fact]
+    public void ALaterSendTakesTheReportsSavedSince()
+    {
+        gServer = Servers.StartErrorReportServer(ServerFolder(), "");
+        Assert.False(Send(new SubmitError { HostApplicationDataFolder = gFolder }, false));
+        Assert.False(Directory.Exists(ServerFolder()));
+
+        SubmitError Submit = NewSubmitError(1);
+        Assert.True(Send(Submit, false));
+        Assert.True(Servers.WaitFor(() => Directory.GetFiles(gReports).Length == 0));
+        Submit.AddExeception(new InvalidOperationException("later"), "");
+        Assert.True(Send(Submit, false));
+        Assert.True(Servers.WaitFor(() => Directory.GetFiles(gReports).Length == 0));
+        string[] Stored = Directory.GetFiles(ServerFolder()).OrderBy(f => f).ToArray();
+        Assert.Equal(2, Stored.Length);
+        Assert.Contains("later", File.ReadAllText(Stored[1]));
+        Assert.DoesNotContain("crash 0", File.ReadAllText(Stored[1]));
     }
 
     [Fact]

@@ -258,7 +258,10 @@ namespace AppErrorReport
 			Doc.AddLine();
 			Doc.SetItemString(0, "ApplicationName", ErrorReport.ApplicationName);
 			Doc.SetItemString(0, "ApplicationVersion", ErrorReport.ApplicationVersion);
-			Doc.SetItemString(0, "DateOfError", ErrorReport.DateOfError);
+
+			// The date is optional, as IsValidErrorReport has it, and left out when empty.
+			if (ErrorReport.DateOfError != null && ErrorReport.DateOfError.Length > 0)
+				Doc.SetItemString(0, "DateOfError", ErrorReport.DateOfError);
 
 			if (ErrorReport.CultureOfMachine != null && ErrorReport.CultureOfMachine.Length > 0)
 				Doc.SetItemString(0, "CultureOfMachine", ErrorReport.CultureOfMachine);

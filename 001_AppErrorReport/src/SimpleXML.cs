@@ -130,12 +130,13 @@ namespace AppErrorReport
 						break;//failed
 					Start = Start + 1;
 
-					//Get end of itemText xxxx=["']yyy'"'
-					End = Lines[i].IndexOf('"', Start + 1);
+					//Get end of itemText xxxx=["']yyy'"', which is Start itself for an empty text
+					End = Lines[i].IndexOf('"', Start);
 					if (End == -1)
 						break;//failed
 
-					string Text = Lines[i].Substring(Start, End - Start);
+					// ToString writes a '"' in a text as &quot; and a '&' as &amp;.
+					string Text = Lines[i].Substring(Start, End - Start).Replace("&quot;", "\"").Replace("&amp;", "&");
 
 					j = End + 1;
 
@@ -157,7 +158,7 @@ namespace AppErrorReport
 			foreach(stSXMLLine CurrLine in gContentList)
 			{
                 for (int i = 0; i < CurrLine.Items.Count; i++)
-					Content.Append(CurrLine.Items[i].Name + "=\"" + CurrLine.Items[i].Text + "\"");
+					Content.Append(CurrLine.Items[i].Name + "=\"" + CurrLine.Items[i].Text.Replace("&", "&amp;").Replace("\"", "&quot;") + "\"");
 
                 // Every line, even one with no items, ends in "\r\n".
                 Content.Append("\r\n");

@@ -24,6 +24,7 @@ namespace AppErrorReport
         private string gApplicationName = null;
         private string gApplicationVersion = null;
         private SimpleXML gSXMLErrorReports = null;
+        private string[] gReportFiles = null;
         private Constants.eReturnUpdateType gUpdateType;
  
         internal event BoolCB gOnSubmitCompletion;
@@ -223,11 +224,21 @@ namespace AppErrorReport
         /// </param>
         public void SendErrorReport(bool ShowGUI)
         {
-            // This loads the saved reports into gSXMLErrorReports at most once per instance. A
+            // This loads the saved reports into gSXMLErrorReports once until they are sent. A
             // later call reuses what was loaded and does not pick up files written since.
             if (!gHasDoneBackgroundCheck)
             {
                 InternalBackgroundCheckForOldFiles();
+            }
+            // With no saved report there is nothing to send, which the app is told as when the
+            // server can't be reached.
+            if (gSXMLErrorReports == null)
+            {
+                if (gOnSubmitCompletion != null)
+                {
+                    gOnSubmitCompletion.Invoke(false);
+                }
+                return;
             }
             if (ShowGUI)
             {
@@ -391,7 +402,10 @@ namespace AppErrorReport
             if (gSendtReportsAllOk)
             {
                 // Files are deleted only after the server has confirmed receipt. If the connection
-                // drops before a reply, the reports are kept and sent again later.
+                // drops before a reply, the reports are kept and sent again later. Once sent they
+                // are forgotten, so the next send loads the reports saved since.
+                gSXMLErrorReports = null;
+                gHasDoneBackgroundCheck = false;
                 DeleteOldReports();
             }
             if (gCloseAppWhenDone)
@@ -487,6 +501,7 @@ namespace AppErrorReport
             {
                 return false;
             }
+            gReportFiles = Files;
 
             // Reports are appended to any that were loaded before. Calling this twice on one
             // instance would queue the same files twice.
@@ -535,9 +550,9 @@ namespace AppErrorReport
                 return ;
             }
 
-            // This removes every "*.erf2" file in the folder, including any written after the
-            // reports were loaded, so those are lost without being sent.
-            string[] Files = Directory.GetFiles(FullFolder, "*.erf2");
+            // This removes the "*.erf2" files that were loaded; one written after them stays until
+            // it is sent.
+            string[] Files = gReportFiles;
 
             if (Files == null || Files.Length == 0)
             {

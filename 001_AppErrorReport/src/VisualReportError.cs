@@ -149,7 +149,7 @@ namespace AppErrorReport
 			tbInfo.Text += "\r\nIf you submit this crash report, any information collected will be kept strictly confidential, it will NEVER be sold,traded or given away. The only information transmitted is from this application, and only the data related to the crash.";
 
 			//So we can see the first part of the text.
-			tbInfo.Select(tbInfo.Text.Length, 0);	
+			tbInfo.Select(0, 0);	
 		}
 
 		/// <summary>
