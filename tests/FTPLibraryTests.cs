@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using FTP_Library;
 using Xunit;
 
@@ -82,7 +83,7 @@ public class FTPLibraryTests : IDisposable
     [Fact]
     public void GoesActiveOnTheOwnAddressAndTransfers()
     {
-        string Own = Dns.GetHostEntry(Dns.GetHostName()).AddressList.First(a => a.AddressFamily == AddressFamily.InterNetwork).ToString();
+        string Own = OwnAddress();
         int Port = Servers.FreePort();
         Process Server = Servers.StartFtp(gRoot, Port, Own);
         try
@@ -101,6 +102,65 @@ public class FTPLibraryTests : IDisposable
             gClient.Disconnect();
             Servers.Stop(Server);
         }
+    }
+
+    static string OwnAddress()
+    {
+        return Dns.GetHostEntry(Dns.GetHostName()).AddressList.First(a => a.AddressFamily == AddressFamily.InterNetwork).ToString();
+    }
+
+    /// <summary>
+    /// With no progress reports asked for, the data itself keeps the 15 second watchdog off.
+    /// </summary>
+    [Fact]
+    public void ActiveDownloadOutlastsTheWatchdog()
+    {
+        byte[] Data = gData.Concat(gData).ToArray();
+        File.WriteAllBytes(Path.Combine(gRoot, "slow.bin"), Data);
+        string Own = OwnAddress();
+        int Port = Servers.FreePort();
+        Process Server = Servers.StartSlowFtp(gRoot, Port, Own, 30000);
+        try
+        {
+            gClient.Connect(Own, Port, "user", "secret");
+            Assert.Equal(eFTPMode.Active, gClient.gFTPMode);
+            string Local = Path.Combine(gLocal, "slow.bin");
+            bool? Done = null;
+            gClient.cbFileUploadOrDownloadDone = Ok => Done = Ok;
+            gClient.Download(@"\slow.bin", Local);
+            for (int i = 0; i < 60 && Done == null; i++)
+                Thread.Sleep(500);
+            Assert.True(Done);
+            Assert.Equal(Data, File.ReadAllBytes(Local));
+        }
+        finally
+        {
+            gClient.Disconnect();
+            Servers.Stop(Server);
+        }
+    }
+
+    [Fact]
+    public void ServerClosingTheConnectionIsReported()
+    {
+        TcpListener Listener = new TcpListener(IPAddress.Loopback, 0);
+        Listener.Start();
+        Socket Server = null;
+        new Thread(() =>
+        {
+            Server = Listener.AcceptSocket();
+            Server.Send(System.Text.Encoding.ASCII.GetBytes("220 ready\r\n"));
+            Server.Shutdown(SocketShutdown.Send);
+        }).Start();
+        eFTPConnectionErrors? Error = null;
+        gClient.cbConnectionError = (e, Text) => Error = e;
+        Thread Connecting = new Thread(() => gClient.Connect("127.0.0.1", ((IPEndPoint)Listener.LocalEndpoint).Port, "user", "secret"));
+        Connecting.Start();
+        Assert.True(Connecting.Join(10000));
+        Assert.Equal(eFTPConnectionErrors.TerminatedConnection, Error);
+        Assert.False(gClient.IsConnected);
+        Server.Close();
+        Listener.Stop();
     }
 
     [Fact]
@@ -173,6 +233,10 @@ public class FTPLibraryTests : IDisposable
         stDirFilesAndFolders Tree = gClient.GetAllFilesAndSubDirsList(@"\sub");
         Assert.Equal(new[] { @"\sub\", @"\sub\deeper" }, Tree.Folders.Select(f => f.Name));
         Assert.Equal(new[] { @"\sub\deeper\x.txt", @"\sub\inner.txt" }, Tree.Files.Select(f => f.Name).OrderBy(n => n));
+        Assert.Equal(@"\", gClient.CurrentDirectory);
+        // A relative folder is the same tree.
+        Tree = gClient.GetAllFilesAndSubDirsList("sub");
+        Assert.Equal(new[] { @"\sub\", @"\sub\deeper" }, Tree.Folders.Select(f => f.Name));
         Assert.Equal(@"\", gClient.CurrentDirectory);
     }
 

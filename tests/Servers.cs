@@ -59,6 +59,16 @@ static class Servers
         return StartPython("-m pyftpdlib -i " + Address + " -p " + Port + " -w -d " + Folder + " -u user -P secret", Port, Address);
     }
 
+    /// <summary>
+    /// pyftpdlib with its data connections sending at most WriteLimit bytes a second.
+    /// </summary>
+    public static Process StartSlowFtp(string Folder, int Port, string Address, int WriteLimit)
+    {
+        return StartPython("-c \"from pyftpdlib import authorizers, handlers, servers; a = authorizers.DummyAuthorizer(); a.add_user('user', 'secret', '" + Folder + "', perm='elradfmwMT'); "
+            + "handlers.ThrottledDTPHandler.write_limit = " + WriteLimit + "; handlers.FTPHandler.authorizer = a; handlers.FTPHandler.dtp_handler = handlers.ThrottledDTPHandler; "
+            + "servers.FTPServer(('" + Address + "', " + Port + "), handlers.FTPHandler).serve_forever()\"", Port, Address);
+    }
+
     public static Process StartHttp(string Folder, int Port)
     {
         return StartPython("-m http.server " + Port + " --bind 127.0.0.1 -d " + Folder, Port);

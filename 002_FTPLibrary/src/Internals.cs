@@ -234,6 +234,11 @@ namespace FTP_Library
                     // back to each other. After more than MaxCmdRetryTimes failures in a row the
                     // error is reported and the ".." placeholder is returned. Only a successful
                     // passive listing or a new connect resets the count.
+                    if (gActiveModeListener != null)
+                    {
+                        gActiveModeListener.Stop();
+                        gActiveModeListener = null;
+                    }
                     gCmdRetryTimes++;
                     if (gCmdRetryTimes > MaxCmdRetryTimes)
                     {
@@ -286,7 +291,8 @@ namespace FTP_Library
 
             gActiveModeListener.Stop();
             gActiveModeListener = null;
-            gTotalBytesRecived += BytesRecived;
+            TempTcpClient.Close();
+            gTotalBytesRecived += ReciveData.Length;
             // The server's closing reply to LIST is read, as the passive listing does.
             ReadReply();
 
@@ -443,7 +449,7 @@ namespace FTP_Library
         
             SystemUtils.DisableDeviceSleep();
         
-            gBytesRecivedorSent = 0;
+            // gBytesRecivedorSent keeps the resume offset that ActiveModeDownload set.
             gTimeLeft.ClearSampleList();
             // This blocks until the server connects back for RETR.
             TcpClient TempTcpClient = gActiveModeListener.AcceptTcpClient();
@@ -462,6 +468,8 @@ namespace FTP_Library
                     FireErrorCallback(eFTPConnectionErrors.TerminatedConnection, "unexpectedly error: " + ex.Message);
                     return;
                 }
+                // Data arriving keeps the watchdog off, with or without progress reports.
+                gLastDataRecived = DateTime.Now;
                
                 try
                 {
@@ -585,6 +593,9 @@ namespace FTP_Library
                     StartPos = 0;
                 else
                 {
+                    gFileStream.Close();
+                    gActiveModeListener.Stop();
+                    gActiveModeListener = null;
                     gIsLocked = false;
                     eFileUploadOrDownloadDone(false);
                     return;
@@ -650,8 +661,8 @@ namespace FTP_Library
         {
             SystemUtils.DisableDeviceSleep();
         
+            // gBytesRecivedorSent keeps the resume offset that ActiveModeUpload set.
             gTimeLeft.ClearSampleList();
-            gBytesRecivedorSent = 0;
             int intBytes = 0;
             TcpClient TempTcpClient = gActiveModeListener.AcceptTcpClient();
 
@@ -676,6 +687,7 @@ namespace FTP_Library
 
                 gBytesRecivedorSent += intBytes;
                 gTotalBytesSent += intBytes;
+                gLastDataRecived = DateTime.Now;
                 if (gGetNewBufferSize)
                 {
                     gByteBuffer = new byte[gNewBufferSize];
@@ -860,19 +872,28 @@ namespace FTP_Library
                 gTime.Change(1000, 1000);
                 while (true)
                 {
-                    BytesRecived = gTempSocket.Receive(gByteBuffer, gByteBuffer.Length, SocketFlags.None);
-                    ReciveData += ASCII.GetString(gByteBuffer, 0, BytesRecived);
+                    // A socket that the watchdog closed makes these throw.
+                    try
+                    {
+                        BytesRecived = gTempSocket.Receive(gByteBuffer, gByteBuffer.Length, SocketFlags.None);
+                        ReciveData += ASCII.GetString(gByteBuffer, 0, BytesRecived);
 
-                    gLastDataRecived = DateTime.Now;
+                        gLastDataRecived = DateTime.Now;
 
-                    if ((ReciveData.EndsWith("\n") && gTempSocket.Available == 0) || BytesRecived == 0)
-                        break;
+                        if ((ReciveData.EndsWith("\n") && gTempSocket.Available == 0) || BytesRecived == 0)
+                            break;
+                    }
+                    catch (Exception ex)
+                    {
+                        FireErrorCallback(eFTPConnectionErrors.ErrorRecivingData, ex.Message);
+                        return gBadDir;
+                    }
                 }
                 // The listing socket is closed and cleared, so the watchdog no longer touches it.
                 gTime.Change(0, 0);
                 gTempSocket.Close();
                 gTempSocket = null;
-                gTotalBytesRecived += BytesRecived;
+                gTotalBytesRecived += ReciveData.Length;
 
                 try
                 {
@@ -1138,6 +1159,11 @@ namespace FTP_Library
             }
 
             gWorkerSocket = EnterPassiveMode();
+            if (gWorkerSocket == null)
+            {
+                EndCurrentTransfer(null);
+                return;
+            }
 
             gTargetFileSize = InternalGetFileSize(RemFileName);
             if (Resume)
@@ -1322,12 +1348,15 @@ namespace FTP_Library
 
         private void EndCurrentTransfer(string LogMsg)
         {
-            // Every early exit from a passive upload goes through this method, so the stream is
-            // closed, the lock is released and the done callback fires with false.
+            // Every early exit from a passive upload goes through this method, so the stream and
+            // the data socket are closed, the lock is released and the done callback fires with
+            // false.
             if (!String.IsNullOrEmpty(LogMsg))
                  FireConsoleCallback(LogMsg);
             if (gFileStream != null) gFileStream.Close();
             gFileStream = null;
+            if (gWorkerSocket != null) gWorkerSocket.Close();
+            gWorkerSocket = null;
             gIsLocked = false;
             eFileUploadOrDownloadDone(false);
         }
@@ -1408,10 +1437,10 @@ namespace FTP_Library
             //Set up and connect the command venue of the FTP server
             try
             {
-                // Only the first address from DNS is tried, and the socket is always IPv4.
+                // The first IPv4 address from DNS is tried, since the socket is always IPv4.
                 gClientSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 IPHostEntry hostEntry = Dns.GetHostEntry(gRemoteHost);
-                IPEndPoint ep = new IPEndPoint(hostEntry.AddressList[0], gRemotePort);
+                IPEndPoint ep = new IPEndPoint(Array.Find(hostEntry.AddressList, a => a.AddressFamily == AddressFamily.InterNetwork), gRemotePort);
 
                 FireConsoleCallback("Trying to connect to " + gRemoteHost + ":" + gRemotePort);
                 gClientSocket.Connect(ep);
@@ -1531,6 +1560,10 @@ namespace FTP_Library
             int i;
             string SaveCurrentDir=gCurrentDirectoy;
             string FolderName = OrgFolderName;
+            // A relative folder is taken from the current one, because every listing below
+            // changes directory.
+            if (!FolderName.StartsWith("\\"))
+                FolderName = SaveCurrentDir.TrimEnd('\\') + "\\" + FolderName;
             if (!FolderName.EndsWith("\\"))
                 FolderName += "\\";
             i = 0;
@@ -1862,6 +1895,12 @@ namespace FTP_Library
                 catch (Exception ex)
                 {
                     FireErrorCallback(eFTPConnectionErrors.TerminatedConnection, ex.Message);
+                    return Result;
+                }
+                // 0 bytes means the server closed the connection, so no reply can come.
+                if (BytesRec == 0)
+                {
+                    FireErrorCallback(eFTPConnectionErrors.TerminatedConnection, "The server closed the connection");
                     return Result;
                 }
                 Raw += ASCII.GetString(gByteBuffer, 0, BytesRec);
