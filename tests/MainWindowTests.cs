@@ -94,15 +94,29 @@ public class MainWindowTests : IDisposable
         Assert.Equal("Test site", ((MenuItem)Servers.Get(gWindow, "miSites")).MenuItems[0].Text);
         using (new DialogWatcher(f =>
         {
+            // An edit keeps the site's traffic totals. Once the selected site is removed, Save
+            // adds the values in the boxes as a new site.
+            ListBox Sites = (ListBox)Servers.Get(f, "lbSites");
+            Sites.SelectedIndex = 0;
+            Servers.Call(f, "bSave_Click", null, EventArgs.Empty);
+            Servers.Call(f, "bNew_Click", null, EventArgs.Empty);
             ((TextBox)Servers.Get(f, "tbSiteName")).Text = "Another";
             ((TextBox)Servers.Get(f, "tbAddress")).Text = "127.0.0.1";
             ((TextBox)Servers.Get(f, "tbUserName")).Text = "user";
             Servers.Call(f, "bSave_Click", null, EventArgs.Empty);
+            Sites.SelectedIndex = 1;
+            Servers.Call(f, "bRemove_Click", null, EventArgs.Empty);
+            Servers.Call(f, "bSave_Click", null, EventArgs.Empty);
             f.Close();
-        }))
+        }) { Answer = DialogResult.Yes })
             Click(gWindow, "miSiteManager");
         Assert.Equal(new[] { "Test site", "Another", "-", "Site Manager", "Disconnect" }, ((MenuItem)Servers.Get(gWindow, "miSites")).MenuItems.Cast<MenuItem>().Select(m => m.Text));
         Assert.Contains("Name=\"Another\"", File.ReadAllText(SitesFile()));
+        Assert.Equal(10, FTPSitesManager.List[0].DataRecived);
+        // The password is not kept as it was entered, and reads back.
+        Assert.DoesNotContain("secret", File.ReadAllText(SitesFile()));
+        FTPSitesManager.ReadFile(SitesFile());
+        Assert.Equal("secret", FTPSitesManager.List.Single(s => s.Name == "Test site").Password);
     }
 
     [Fact]
@@ -123,6 +137,10 @@ public class MainWindowTests : IDisposable
     [Fact]
     public void DownloadsAndUploadsFilesAndFolders()
     {
+        Directory.CreateDirectory(Path.Combine(gRoot, "d"));
+        File.WriteAllText(Path.Combine(gRoot, "d", "y.txt"), "y");
+        Directory.CreateDirectory(Path.Combine(gLocal, "nest", "in"));
+        File.WriteAllText(Path.Combine(gLocal, "nest", "in", "z.txt"), "z");
         Connect();
         Select("lvRemote", "remote.txt");
         Click(gWindow, "miDownload");
@@ -131,6 +149,9 @@ public class MainWindowTests : IDisposable
         Click(gWindow, "miDownload");
         Assert.Equal("x", File.ReadAllText(Path.Combine(gLocal, "sub", "deeper", "x.txt")));
         Assert.Equal("inner", File.ReadAllText(Path.Combine(gLocal, "sub", "inner.txt")));
+        Select("lvRemote", "d");
+        Click(gWindow, "miDownload");
+        Assert.Equal("y", File.ReadAllText(Path.Combine(gLocal, "d", "y.txt")));
 
         Select("lvLocal", "local.txt");
         Click(gWindow, "miUpload");
@@ -139,6 +160,27 @@ public class MainWindowTests : IDisposable
         Click(gWindow, "miUpload");
         Assert.Equal("l", File.ReadAllText(Path.Combine(gRoot, "lsub", "l.txt")));
         Assert.Contains("lsub", Names("lvRemote"));
+        Select("lvLocal", "nest");
+        Click(gWindow, "miUpload");
+        Assert.Equal("z", File.ReadAllText(Path.Combine(gRoot, "nest", "in", "z.txt")));
+    }
+
+    [Fact]
+    public void ATransferWithAFileNotDoneIsNotCompleted()
+    {
+        Connect();
+        File.WriteAllText(Path.Combine(gLocal, "remote.txt"), "old");
+        ActionProgress Progress = new ActionProgress((FTP_Library.FTPClient)Servers.Get(gWindow, "gFTPClient"), (LocalSystemWrapper)Servers.Get(gWindow, "gLocalSystem"), true);
+        Progress.AddFile(@"\remote.txt", 11, "11");
+        Progress.AddFile(@"\sub\inner.txt", 5, "5");
+        using (new DialogWatcher(f =>
+        {
+            if (f is QuestionDialog)
+                Servers.Call(f, "bNo_Click", null, EventArgs.Empty);
+        }))
+            Progress.ShowDialog();
+        Assert.Equal("inner", File.ReadAllText(Path.Combine(gLocal, "sub", "inner.txt")));
+        Assert.False(Progress.CompleteedSuccfully);
     }
 
     [Fact]

@@ -121,6 +121,10 @@ class DialogWatcher : IDisposable
     System.Windows.Forms.Timer gTimer = new System.Windows.Forms.Timer();
     Action<System.Windows.Forms.Form> gHandle;
     public Action<string> Closed;
+    /// <summary>
+    /// When set, what each message box answers; else it is closed.
+    /// </summary>
+    public System.Windows.Forms.DialogResult Answer = System.Windows.Forms.DialogResult.None;
 
     public DialogWatcher(Action<System.Windows.Forms.Form> Handle)
     {
@@ -140,7 +144,10 @@ class DialogWatcher : IDisposable
             if (f.GetType().Name == "MessageBoxForm")
             {
                 Messages.Add(f.Text + ": " + Servers.Get(f, "msgbox_text"));
-                f.Close();
+                if (Answer != System.Windows.Forms.DialogResult.None)
+                    f.DialogResult = Answer;
+                else
+                    f.Close();
                 if (Closed != null)
                     Closed(Messages[Messages.Count - 1]);
             }

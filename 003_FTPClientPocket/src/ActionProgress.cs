@@ -102,6 +102,11 @@ namespace FTP_Client_Pocket
         private Boolean gWasActionCompleteedSuccfully;
 
         /// <summary>
+        /// True once any file of the action has failed
+        /// </summary>
+        private Boolean gAFileFailed;
+
+        /// <summary>
         /// perform multifile action
         /// </summary>
         private Boolean gMultiFileAction;
@@ -425,9 +430,9 @@ namespace FTP_Client_Pocket
                     m_curString = m_curString.Remove(0, curDir.Length);
                 }
                 m_CutOfPos = m_curString.LastIndexOf(@"\");
-                // A file directly under curDir has its separator at 0 and adds no folder. Only a
-                // separator past position 2 yields one.
-                if (m_CutOfPos > 2)
+                // A file directly under curDir has its separator at 0, or none, and adds no folder.
+                // Any separator past position 0 yields one.
+                if (m_CutOfPos > 0)
                 {
                     m_curString = m_curString.Substring(0, m_CutOfPos);
                     // The list holds names without a leading separator, so duplicates are checked
@@ -501,13 +506,14 @@ namespace FTP_Client_Pocket
                 }
             }
 
+            // Sorted, each parent comes before its subfolders, so it is made first.
+            gListFolders.Sort();
             String m_ToMake;
             if (gIsDownload == true)
             {
                 /// Make folders first.
                 m_ToMake = "";
-                // Folders are made in list order, where entries from the first loop come before
-                // the parent prefixes appended after them.
+                // Folders are made in list order.
                 for (int f = 0; f < gListFolders.Count; f++)
                 {
                     m_ToMake = gListFolders[f];
@@ -604,13 +610,13 @@ namespace FTP_Client_Pocket
                 // Adds only the bytes since the previous report, e.g. reports at 300 and 800 add
                 // 300 then 500.
                 gTotalProgress += CurPos - gLastFilePos;
+                gLastFilePos = CurPos;
                 ProgressBarIndex = Convert.ToInt32((gTotalProgress * 100) / gTotalFullSize);
                 // Early in a batch the total percent rounds to 0, and then the total bar and time
                 // left are not updated.
                 if (ProgressBarIndex <= 0 || ProgressBarIndex > 100) return;
                 gTotalTimeLeft.AddSample(gTotalProgress);
                 pbTotalSize.Value = ProgressBarIndex;
-                gLastFilePos = CurPos;
                 lTotalTimeLeftText.Text = UtilFunctions.GetTimeSpanString(gTotalTimeLeft.GetTimeLeft(gTotalFullSize - gTotalProgress));
             }
         }
@@ -636,15 +642,17 @@ namespace FTP_Client_Pocket
             // Cleared between files so reports from the finished transfer are ignored until the
             // next Start sets it again.
             gIsWorking = false;
+            if (Succefull == false)
+                gAFileFailed = true;
             // True once the last queued file has finished. A failure on an earlier file does not
-            // stop the queue, and only the last file's flag becomes the result.
+            // stop the queue, but makes the result false.
             if (gCurrentJobIndex == gListFiles.Count)
             {
                 pbCurFile.Value = pbCurFile.Maximum;
                 lCurrentSpeedText.Visible = false;
                 gIsWorking = false;
                 miCancel.Text = "Done";
-                gWasActionCompleteedSuccfully = Succefull;
+                gWasActionCompleteedSuccfully = !gAFileFailed;
                 this.Close();
                 return;
             }

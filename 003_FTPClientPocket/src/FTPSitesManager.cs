@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Text;
 using System.Xml;
 using System.IO;
+using System.Security.Cryptography;
 using SolreRen.UtilityClasses;
 using SolreRen.AutomaticUpdateSystems;
 using System.Windows.Forms;
@@ -99,9 +100,9 @@ namespace FTP_Client_Pocket {
 
     #region Public Methods
 
-    public static eFTPStationStatus IsValidFTPSite(stFTPSite FTPSite) {
-      // Ports from 1 through 65999 pass this check, so values above 65535 are accepted.
-      if (FTPSite.Port <= 0 || FTPSite.Port >= 66000)
+    public static eFTPStationStatus IsValidFTPSite(ref stFTPSite FTPSite) {
+      // Ports from 1 through 65535 pass this check.
+      if (FTPSite.Port <= 0 || FTPSite.Port > 65535)
         return eFTPStationStatus.WrongPort;
 
       // A null UserName, RemoteAddress or Name throws here instead of returning a status.
@@ -111,8 +112,7 @@ namespace FTP_Client_Pocket {
       if (FTPSite.RemoteAddress.Length == 0)
         return eFTPStationStatus.WrongAddress;
 
-      // FTPSite is a copy of the caller's struct, so this fallback name never reaches the caller
-      // or the list.
+      // FTPSite is the caller's struct, so this fallback name reaches the caller and the list.
       if (FTPSite.Name.Length == 0)
         FTPSite.Name = FTPSite.RemoteAddress;
 
@@ -162,8 +162,8 @@ namespace FTP_Client_Pocket {
         newNode.SetAttribute("RemoteAddress", Site.RemoteAddress);
         newNode.SetAttribute("Port", Site.Port.ToString());
         newNode.SetAttribute("UserName", Site.UserName);
-        // Passwords are stored exactly as entered.
-        newNode.SetAttribute("Password", Site.Password);
+        // The password is stored encrypted for this user (DPAPI), in base64.
+        newNode.SetAttribute("ProtectedPassword", Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(Site.Password ?? ""), null, DataProtectionScope.CurrentUser)));
 
         newNode.SetAttribute("DataRecived", Site.DataRecived.ToString());
 
@@ -206,6 +206,7 @@ namespace FTP_Client_Pocket {
         XmlNodeType nType = reader.NodeType;
 
         if (nType == XmlNodeType.Element) {
+          string temp;
           if (reader.Name == "Sites") {
             stFTPSite Site = new stFTPSite();
             Site.Name = reader.GetAttribute("Name");
@@ -213,18 +214,23 @@ namespace FTP_Client_Pocket {
             // A missing or unreadable port falls back to 21.
             Site.Port = UtilFunctions.GetIntFromString(reader.GetAttribute("Port"), 21);
             Site.UserName = reader.GetAttribute("UserName");
-            Site.Password = reader.GetAttribute("Password");
+            // A file written before passwords were encrypted holds the plain Password.
+            temp = reader.GetAttribute("ProtectedPassword");
+            try {
+              Site.Password = temp == null ? reader.GetAttribute("Password") : Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(temp), null, DataProtectionScope.CurrentUser));
+            } catch (CryptographicException) {
+              // Encrypted by another user or machine, the password has to be entered again.
+              Site.Password = "";
+            }
 
             Site.DataRecived = UtilFunctions.GetLongFromString(reader.GetAttribute("DataRecived"), 0);
 
             Site.DataSent = UtilFunctions.GetLongFromString(reader.GetAttribute("DataSent"), 0);
 
             // Entries that fail validation are dropped silently.
-            if (IsValidFTPSite(Site) == eFTPStationStatus.Good)
+            if (IsValidFTPSite(ref Site) == eFTPStationStatus.Good)
               FTPSitesManager.gFTPSites.Add(Site);
           } else if (reader.Name == "AppSettings") {
-            string temp;
-
             temp = reader.GetAttribute("AutoBufferSize");
             Settings.AutoBufferSize = UtilFunctions.GetBoolFromString(temp, true);
 

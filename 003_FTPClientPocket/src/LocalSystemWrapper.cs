@@ -235,7 +235,7 @@ namespace FTP_Client_Pocket
                         liststr[fdi].Name = file.Remove(0, i);
                         liststr[fdi].Date = FI.CreationTime.ToString();
                         // The slot advances only on success, so a failed file leaves "ERROR" that
-                        // the next file overwrites; a failure on the last file leaves it in place.
+                        // the next file overwrites; after the last file it is cut off below.
                         fdi++;
                     }
                     catch
@@ -244,6 +244,8 @@ namespace FTP_Client_Pocket
                     }
                 }
             }
+            // Slots of files that failed are not returned.
+            Array.Resize(ref liststr, fdi);
             return (liststr);
         }
 

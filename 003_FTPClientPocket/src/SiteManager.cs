@@ -305,9 +305,13 @@ namespace FTP_Client_Pocket
 		{
 			gSiteIndex = lbSites.SelectedIndex;
 
-			// A cleared selection leaves the text boxes and gCurrentStatus as they were.
+			// A cleared selection leaves the text boxes as they were; with no site to edit, Save
+			// adds a new one.
 			if(gSiteIndex == -1)
+			{
+				gCurrentStatus = eCurrentStatus.New;
 				return;
+			}
 
 			tbSiteName.Text	= FTPSitesManager.List[gSiteIndex].Name;
 			tbPassword.Text = FTPSitesManager.List[gSiteIndex].Password;
@@ -340,7 +344,7 @@ namespace FTP_Client_Pocket
 				NewSite.Name = tbSiteName.Text;
 				// On an invalid site a message is shown and nothing is stored. The user's input
 				// stays in the boxes.
-				if(IsValidStation(NewSite))
+				if(IsValidStation(ref NewSite))
 				{
 					// Appended to both in one step to keep the indices aligned.
 					lbSites.Items.Add(NewSite.Name);
@@ -351,16 +355,16 @@ namespace FTP_Client_Pocket
 			}
 			else
 			{
-				FTPSitesManager.stFTPSite NewSite = new FTPSitesManager.stFTPSite();
+				FTPSitesManager.stFTPSite NewSite = FTPSitesManager.List[gSiteIndex];
 				NewSite.UserName		= tbUserName.Text;
 				NewSite.Password		= tbPassword.Text;
 				NewSite.RemoteAddress	= tbAddress.Text;
 				NewSite.Port			= UtilFunctions.GetIntFromString(tbPort.Text, 21);
 				NewSite.Name			= tbSiteName.Text;
-				if(IsValidStation(NewSite))
+				if(IsValidStation(ref NewSite))
 				{
-					// The whole entry is replaced by NewSite. Fields not set above, such as the
-					// transfer counters, take NewSite's values instead of the old entry's.
+					// NewSite starts as a copy of the old entry, so fields not set above, such as
+					// the transfer counters, keep their values.
 					lbSites.Items[gSiteIndex] = NewSite.Name;
 					FTPSitesManager.List[gSiteIndex] = NewSite;
 				}
@@ -373,10 +377,10 @@ namespace FTP_Client_Pocket
 		}
 
 		//---------------------------------------------------------------------
-		private bool IsValidStation(FTPSitesManager.stFTPSite NewSite)
+		private bool IsValidStation(ref FTPSitesManager.stFTPSite NewSite)
 		{
 			// Only Good lets Save continue. Every other status shows a message and returns false.
-			switch(FTPSitesManager.IsValidFTPSite(NewSite))
+			switch(FTPSitesManager.IsValidFTPSite(ref NewSite))
 			{
 				case FTPSitesManager.eFTPStationStatus.Good:
 					return true;
