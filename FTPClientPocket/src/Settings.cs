@@ -126,12 +126,10 @@ namespace FTP_Client_Pocket
             // the decimal point, e.g. 1.3 gives "3"; any parse failure leaves the bar at 0.
             if (FTPSitesManager.Settings.UIScale != 1f)
             {
-                string tmp = FTPSitesManager.Settings.UIScale.ToString();
+                string ScaleText = FTPSitesManager.Settings.UIScale.ToString();
                 try
                 {
-                    tmp = tmp.Substring(2, 1);
-                    int tmp2 = Int32.Parse(tmp);
-                    tbScalingText.Value = tmp2;
+                    tbScalingText.Value = Int32.Parse(ScaleText.Substring(2, 1));
                 }
                 catch
                 { }
@@ -153,10 +151,7 @@ namespace FTP_Client_Pocket
             FTPSitesManager.Settings.SendCrashReports = cbSendCrashReports.Checked;
             // Each track bar step adds ten percent: step 3 stores 1.3, step 0 stores 1.0, step 5
             // stores 1.5.
-            float tmp = tbScalingText.Value;
-            tmp /= 10f;
-            tmp += 1;
-            FTPSitesManager.Settings.UIScale = tmp;
+            FTPSitesManager.Settings.UIScale = tbScalingText.Value / 10f + 1;
 
             Close();
         }

@@ -93,7 +93,7 @@ namespace SolreRen.UtilityClasses
         /// </summary>
         public static string GetFileSize(long FileSize)
         {
-            double FSize = (double)FileSize;
+            double FSize = FileSize;
             string Unit;
 
             if (FSize > 0x40000000)
@@ -140,7 +140,7 @@ namespace SolreRen.UtilityClasses
                         return string.Format("{0} Mb", GetDoubleString(Mb));
                     else
                     {
-                        Mb = ((double)Mb / 1024);
+                        Mb = Mb / 1024;
                         return string.Format("{0} Gb", GetDoubleString(Mb));
                     }
                 }
@@ -153,7 +153,7 @@ namespace SolreRen.UtilityClasses
         /// </summary>
         public static string ConvertToSpeedString(long BytesPrSec)
         {
-            string Dummy;
+            string MbPrSecText;
 
             if (BytesPrSec < 1000)
                 return (BytesPrSec + " Bytes");
@@ -165,14 +165,14 @@ namespace SolreRen.UtilityClasses
             double MbPrSec = (double)BytesPrSec / 1024;
 
             //Get the decimal data
-            Dummy = MbPrSec.ToString();
-            int pos = Dummy.IndexOf(',');
+            MbPrSecText = MbPrSec.ToString();
+            int pos = MbPrSecText.IndexOf(',');
             if (pos == -1)
-                pos = Dummy.IndexOf('.');
-            if (pos == -1 || (pos + 2) >= Dummy.Length)
-                return (Dummy + " Mb`s");
+                pos = MbPrSecText.IndexOf('.');
+            if (pos == -1 || (pos + 2) >= MbPrSecText.Length)
+                return (MbPrSecText + " Mb`s");
 
-            return (Dummy.Substring(0, pos + 2 + 1) + " Mb`s");
+            return (MbPrSecText.Substring(0, pos + 2 + 1) + " Mb`s");
         }
 
         public static string GetTimeSpanString(TimeSpan tSpan)
@@ -207,7 +207,7 @@ namespace SolreRen.UtilityClasses
         /// </summary>
         private static string GetDoubleString(double Value)
         {
-            string Output = Value.ToString(), Dummy;
+            string Output = Value.ToString();
             int i;
 
             i = Output.IndexOf('.');
@@ -216,8 +216,7 @@ namespace SolreRen.UtilityClasses
                 //Maybe the . is a ,
                 //Convert the "," to "."
                 i = Output.IndexOf(',');
-                Dummy = Output.Replace(",", ".");
-                Output = Dummy;
+                Output = Output.Replace(",", ".");
             }
 
             // With no separator at all, the original text is returned as it is.
@@ -226,9 +225,7 @@ namespace SolreRen.UtilityClasses
             if ((i + 3) >= Output.Length)
                 return Output;
 
-            i = i + 3;
-            Dummy = Output.Substring(0, i);
-            return Dummy;
+            return Output.Substring(0, i + 3);
         }
 
         /// <summary>
@@ -322,30 +319,30 @@ namespace SolreRen.UtilityClasses
                 }
                 else
                 {
-                    string message = "File does not exist";
-                    string title = "Failed to delete the file because its not there.";
-                    MessageBox.Show(title,message);
+                    string title = "File does not exist";
+                    string message = "Failed to delete the file because its not there.";
+                    MessageBox.Show(message, title);
                     return false;
                 }
             }catch(UnauthorizedAccessException ue)
             {
-                string message = "Unauthorized Access";
-                string title = "You do not have required permission for this operation\r\n Error message:" + ue.Message;
-                MessageBox.Show(title,message);
+                string title = "Unauthorized Access";
+                string message = "You do not have required permission for this operation\r\n Error message:" + ue.Message;
+                MessageBox.Show(message, title);
                 return false;
             }
             catch (IOException ioe)
             {
-                string message = "File in use";
-                string title = "The file is in use, please close all programs that could be accessing the file and try again\r\n Error message:" + ioe.Message;
-                MessageBox.Show(title, message);
+                string title = "File in use";
+                string message = "The file is in use, please close all programs that could be accessing the file and try again\r\n Error message:" + ioe.Message;
+                MessageBox.Show(message, title);
                 return false;
             }
             catch (Exception e)
             {
-                string message = "unknown problem";
-                string title = "A unknown problem happened while trying to delete the file\r\n Error message:" + e.Message;
-                MessageBox.Show(title, message);
+                string title = "unknown problem";
+                string message = "A unknown problem happened while trying to delete the file\r\n Error message:" + e.Message;
+                MessageBox.Show(message, title);
                 return false;
             }
         }
