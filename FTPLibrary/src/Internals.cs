@@ -79,9 +79,8 @@ namespace FTP_Library
             gRemoteSystemType = eRemoteSystemType.Unkown;
             gFTPMode = eFTPMode.Unkown;
             gTimeLeft = new TimeLeft();
-            // The watchdog timer is created stopped (due time -1) and is only started around
-            // blocking reads.
-            gTime = new Timer(Timer_CallBack, null, -1, 0);
+            // The watchdog timer is created stopped and is only started around blocking reads.
+            gTime = new Timer(Timer_CallBack, null, Timeout.Infinite, 0);
             CleanUp();
             gRemoteHost = "";
             gRemoteUser = "";
@@ -287,7 +286,7 @@ namespace FTP_Library
                     break;
             }
             //Stop Timeout timer
-            gTime.Change(-1, 0);
+            gTime.Change(Timeout.Infinite, 0);
 
             gActiveModeListener.Stop();
             gActiveModeListener = null;
@@ -508,7 +507,7 @@ namespace FTP_Library
                 }
             }
             //Stop Timeout timer
-            gTime.Change(-1, 0);
+            gTime.Change(Timeout.Infinite, 0);
             gActiveModeListener.Stop();
             gActiveModeListener = null;
 
@@ -696,7 +695,7 @@ namespace FTP_Library
 
              }
             //Stop Timeout timer
-            gTime.Change(-1, 0);
+            gTime.Change(Timeout.Infinite, 0);
             gActiveModeListener.Stop();
             gActiveModeListener = null;
 
@@ -1846,7 +1845,7 @@ namespace FTP_Library
             {
                 // The watchdog timer is only stopped, not disposed, so it can be restarted after a
                 // reconnect.
-                gTime.Change(-1, 0);
+                gTime.Change(Timeout.Infinite, 0);
             }
 
             
